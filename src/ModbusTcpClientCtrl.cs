@@ -80,8 +80,9 @@ namespace CalbeTia.ModbusTcp.Options
                 throw new TimeoutException($"Modbus 设备名={DevName} 在创建连接前，获取锁超时！");
             try
             {
-                // A fresh client is created on every call; the earlier one is replaced, not
-                // reused.
+                // A fresh client is created on every call; the earlier one, with the master on its
+                // stream, is disposed and replaced, not reused.
+                _tcpClient?.Dispose();
                 _tcpClient = new TcpClient();
                 await _tcpClient.ConnectAsync(IpAddr, Port);
 

@@ -111,6 +111,7 @@ namespace CalbeTia.ModbusTcp.Tests
             Assert.True(first.Client.Poll(1_000_000, SelectMode.SelectRead));
             await ctrl.EnsureConnectedAsync(1000);
             Assert.NotSame(first, ctrl.TcpClient);
+            Assert.Throws<ObjectDisposedException>(() => first.GetStream());
             using TcpClient second = await _device.AcceptTcpClientAsync();
         }
 
@@ -120,6 +121,9 @@ namespace CalbeTia.ModbusTcp.Tests
             DevCtrl ctrl = Create();
             _device.Stop();
             await Assert.ThrowsAnyAsync<SocketException>(() => ctrl.EnsureConnectedAsync(1000));
+            TcpClient failed = ctrl.TcpClient;
+            await Assert.ThrowsAnyAsync<SocketException>(() => ctrl.EnsureConnectedAsync(1000));
+            Assert.Throws<ObjectDisposedException>(() => failed.GetStream());
         }
     }
 }
